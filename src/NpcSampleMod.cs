@@ -21,7 +21,7 @@ public sealed class NpcSampleMod : Mod
     private static EntityId PlayerOf(CommandContext c)
     {
         var self = c.Source.Player;
-        if (!self.IsNone) return c.Source.Player;
+        if (!self.IsNone) return self;
         foreach (var p in Players.All) return p.Entity;
         return EntityId.None;
     }
